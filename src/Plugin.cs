@@ -97,7 +97,7 @@ namespace CaltaRex
             {
                 // Every patch class in the assembly is applied. An exception leaves combat text as
                 // the game draws it.
-                Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, PluginGuid);
+                new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
                 Logger.LogInfo($"{PluginName} {PluginVersion} loaded - scaling DamageText world text {SizeScale}x with a WoW-style crit pop.");
             }
             catch (Exception e)
