@@ -70,7 +70,7 @@ namespace TMPro
             foreach (char ch in characters)
             {
                 if (characterLookupTable.ContainsKey(ch)) continue;
-                if (_source == null || !_source.TryGetGlyphs(new CodePoint(ch), out _)) { all = false; continue; }
+                if (!_source.TryGetGlyphs(new CodePoint(ch), out _)) { all = false; continue; }
                 var bounds = TextMeasurer.MeasureBounds(ch.ToString(), new TextOptions(_source));
                 characterLookupTable[ch] = new TMP_Character
                 {
