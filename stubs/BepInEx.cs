@@ -70,9 +70,10 @@ namespace BepInEx.Configuration
         // its default and its description.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (_entries.TryGetValue(section + "." + key, out object known)) return (ConfigEntry<T>)known;
+            string id = section + "." + key;
+            if (_entries.TryGetValue(id, out object known)) return (ConfigEntry<T>)known;
             var entry = new ConfigEntry<T> { Value = defaultValue };
-            _entries[section + "." + key] = entry;
+            _entries[id] = entry;
             var lines = new List<string>(File.Exists(_path) ? File.ReadAllLines(_path) : new string[0]);
             int header = lines.FindIndex(l => l.Trim() == "[" + section + "]");
             for (int i = header + 1; header >= 0 && i < lines.Count && !lines[i].TrimStart().StartsWith("["); i++)

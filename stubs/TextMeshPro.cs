@@ -30,7 +30,6 @@ namespace TMPro
 
     public class TMP_Character
     {
-        public uint unicode;
         public Glyph glyph;
     }
 
@@ -73,10 +72,7 @@ namespace TMPro
                 if (!_source.TryGetGlyphs(new CodePoint(ch), out _)) { all = false; continue; }
                 var bounds = TextMeasurer.MeasureBounds(ch.ToString(), new TextOptions(_source));
                 characterLookupTable[ch] = new TMP_Character
-                {
-                    unicode = ch,
-                    glyph = new Glyph { metrics = new GlyphMetrics { height = bounds.Height } }
-                };
+                    { glyph = new Glyph { metrics = new GlyphMetrics { height = bounds.Height } } };
             }
             return all;
         }
