@@ -294,8 +294,8 @@ namespace CaltaRex
                 // Exact equality with Time.time means the game set the backstab time during this
                 // same frame.
                 bool backstab = BackstabTimeField != null && (float)BackstabTimeField.GetValue(__instance) == Time.time;
-                float now0 = Time.time;
-                while (EnemyHits.Count > 0 && now0 - EnemyHits[0].Time > PointLifetime) EnemyHits.RemoveAt(0);
+                float now = Time.time;
+                while (EnemyHits.Count > 0 && now - EnemyHits[0].Time > PointLifetime) EnemyHits.RemoveAt(0);
                 bool open = (hit.m_hitType == HitData.HitType.PlayerHit || hit.m_hitType == HitData.HitType.EnemyHit)
                             && __instance.IsStaggering();
                 EnemyHits.Add(new EnemyHit { Time = Time.time, Point = hit.m_point, Victim = __instance, Backstab = backstab || open });
