@@ -343,10 +343,10 @@ namespace CaltaRex
                 }
             }
 
-            private static void Tag(DamageText __instance, DamageText.TextType type, Vector3 pos, int countBefore)
+            private static void Tag(DamageText damageText, DamageText.TextType type, Vector3 pos, int countBefore)
             {
                 if (!WasEnemyHit(pos, out var victim, out bool backstab)) return;
-                var texts = TextsField?.GetValue(__instance) as IList;
+                var texts = TextsField?.GetValue(damageText) as IList;
                 // Going on only when the list grew means the last entry is the text this call
                 // appended.
                 if (texts == null || texts.Count <= countBefore || TextFieldRef == null) return;
