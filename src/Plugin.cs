@@ -368,11 +368,11 @@ namespace CaltaRex
                     && IsBigHit(damage)) crit = true;
 
                 // Offset of the text from the hit point, kept while it follows the victim.
-                Vector3 anchor = Vector3.zero;
+                Vector3 jitter = Vector3.zero;
                 // This keeps whatever offset the game put between the text and the hit point, so
                 // the number stays in the same spot relative to the victim.
                 if (WorldPosRef != null)
-                    anchor = WorldPosRef(texts[texts.Count - 1]) - pos;
+                    jitter = WorldPosRef(texts[texts.Count - 1]) - pos;
 
                 // Normal numbers get a shorter life; crits keep the game's.
                 if (!crit && DurationRef != null)
@@ -382,7 +382,7 @@ namespace CaltaRex
                     duration *= NormalDurationFactor;
                 }
 
-                Tracked rec = new Tracked { BaseSize = label.fontSize, Crit = crit, Victim = victim, Jitter = anchor };
+                Tracked rec = new Tracked { BaseSize = label.fontSize, Crit = crit, Victim = victim, Jitter = jitter };
                 // The side is picked once per text so its drift never changes direction.
                 rec.Side = UnityEngine.Random.value < 0.5f ? -1f : 1f;
                 Live[label] = rec;
