@@ -466,7 +466,7 @@ namespace CaltaRex
         // Nothing when the anchor is behind the camera.
         private static Vector3 Fling(Camera cam, Vector3 anchor, float age, float side)
         {
-            UnityEngine.Transform c = cam.transform;
+            Transform c = cam.transform;
             // Depth is measured along the view direction, not as straight distance.
             float depth = Vector3.Dot(anchor - c.position, c.forward);
             if (depth <= 0f) return Vector3.zero;
